@@ -5,6 +5,8 @@ using System.Security.Cryptography.X509Certificates;
 
 namespace TalsaVio.Services;
 
+public enum SignatureState { Unknown, Missing, Unsigned, Signed, SignedByMicrosoft, SignedByTelviren }
+
 public sealed record SignatureInfo(SignatureState State, string? Publisher)
 {
     public string Label => State switch
