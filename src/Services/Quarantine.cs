@@ -111,7 +111,7 @@ public static class Quarantine
                 case PersistenceKind.ScheduledTask:
                     if (string.IsNullOrWhiteSpace(entry.Payload)) throw new InvalidOperationException("XML yoxdur");
                     using (var ts = new TaskService())
-                        ts.RootFolder.RegisterTask(entry.Name, entry.Payload, TaskCreation.CreateOrUpdate, null, null, TaskLogonType.S4U);
+                        ts.RootFolder.RegisterTask(entry.Location.TrimStart('\\'), entry.Payload, TaskCreation.CreateOrUpdate, null, null, TaskLogonType.S4U);
                     break;
                 case PersistenceKind.StartupFolder:
                     if (entry.Payload is null || !File.Exists(entry.Payload)) throw new InvalidOperationException("Fayl yoxdur");
