@@ -81,8 +81,8 @@ public static class PersistenceScanner
         if (key is null) yield break;
         foreach (var value in new[] { "Security Packages", "Authentication Packages" })
             foreach (var name in (key.GetValue(value) as string[] ?? []).Select(n => n.Trim()).Where(n => n.Length > 0 && n != "\"\""))
-                    yield return new PersistenceItem(PersistenceKind.LsaPackage, name, $@"{key.Name}\{value}", name,
-                        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), name + ".dll"));
+                yield return new PersistenceItem(PersistenceKind.LsaPackage, name, $@"{key.Name}\{value}", name,
+                    Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), name + ".dll"));
     }
 
     private static IEnumerable<PersistenceItem> WmiConsumers()
