@@ -81,8 +81,7 @@ public static class PersistenceScanner
         if (key is null) yield break;
         foreach (var value in new[] { "Security Packages", "Authentication Packages" })
             foreach (var name in (key.GetValue(value) as string[] ?? []).Select(n => n.Trim()).Where(n => n.Length > 0 && n != "\"\""))
-                yield return new PersistenceItem(PersistenceKind.LsaPackage, name, $@"{key.Name}\{value}", name,
-                    Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), name + ".dll"));
+                yield return Item(PersistenceKind.LsaPackage, name, $@"{key.Name}\{value}", name);
     }
 
     private static IEnumerable<PersistenceItem> WmiConsumers()
@@ -100,13 +99,15 @@ public static class PersistenceScanner
 
     /// <summary>
     /// The quoted path where the command starts with a quote, else the text up to and including
-    /// ".exe", else up to the first space; a print monitor's bare driver name lies in System.
+    /// ".exe", else up to the first space; a print monitor's bare driver name and an LSA package's
+    /// &lt;name&gt;.dll lie in System.
     /// </summary>
     private static string ExecutablePath(PersistenceKind kind, string command)
     {
         var c = Environment.ExpandEnvironmentVariables(command).Trim();
-        if (kind == PersistenceKind.PrintMonitor && Path.GetFileName(c) == c)
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), c);
+        var system = Environment.GetFolderPath(Environment.SpecialFolder.System);
+        if (kind == PersistenceKind.LsaPackage) return Path.Combine(system, c + ".dll");
+        if (kind == PersistenceKind.PrintMonitor && Path.GetFileName(c) == c) return Path.Combine(system, c);
         if (c.StartsWith('"'))
         {
             var end = c.IndexOf('"', 1);
