@@ -19,8 +19,12 @@ public class QuarantineTests
         var startupFile = Path.Combine(dir, "evil.lnk");
         File.WriteAllText(startupFile, "link");
         var startup = new PersistenceItem(PersistenceKind.StartupFolder, "evil.lnk", dir, startupFile, startupFile);
+        // The same name in the common folder, quarantined within the same second.
+        var commonFile = Path.Combine(Directory.CreateDirectory(Path.Combine(dir, "common")).FullName, "evil.lnk");
+        File.WriteAllText(commonFile, "common link");
+        var common = startup with { Location = Path.GetDirectoryName(commonFile)!, Command = commonFile };
 
-        foreach (var item in new[] { run, task, startup })
+        foreach (var item in new[] { run, task, startup, common })
             Assert.True(Quarantine.TryNeutralize(item, out var error), error);
         Assert.False(File.Exists(runFile));
         Assert.False(File.Exists(taskFile));
@@ -28,13 +32,14 @@ public class QuarantineTests
         Assert.Empty(PersistenceScanner.ScanAll());
 
         var entries = Quarantine.List();
-        Assert.Equal(new[] { startup.Id, task.Id, run.Id }, entries.Select(x => x.Id));
+        Assert.Equal(new[] { common.Id, startup.Id, task.Id, run.Id }, entries.Select(x => x.Id));
 
         foreach (var entry in entries)
             Assert.True(Quarantine.TryRestore(entry, out var error), error);
         Assert.Equal("\"/opt/up/up.exe\" -q", File.ReadAllText(runFile));
         Assert.Equal(taskXml + "\n", File.ReadAllText(taskFile));
         Assert.Equal("link", File.ReadAllText(startupFile));
+        Assert.Equal("common link", File.ReadAllText(commonFile));
         Assert.Empty(Quarantine.List());
     }
 

@@ -77,10 +77,10 @@ public static class Quarantine
     {
         var path = item.Command;
         if (!File.Exists(path)) return null;
-        // The time-stamp prefix keeps files of the same name apart unless two arrive within the
-        // same second, where overwrite replaces the earlier copy.
-        var dest = Path.Combine(Dir, $"{DateTime.Now:yyyyMMdd-HHmmss}-{Path.GetFileName(path)}");
-        File.Move(path, dest, overwrite: true);
+        // The time stamp and a unique id keep files of the same name apart, even when two arrive
+        // within the same second.
+        var dest = Path.Combine(Dir, $"{DateTime.Now:yyyyMMdd-HHmmss}-{Guid.NewGuid():N}-{Path.GetFileName(path)}");
+        File.Move(path, dest);
         return dest;
     }
 

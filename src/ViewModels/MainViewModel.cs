@@ -61,11 +61,12 @@ public partial class MainViewModel : ViewModelBase
         Dispatcher.UIThread.Post(() =>
         {
             var killedNow = new List<KilledEntry>();
+            var at = 0;
             foreach (var f in findings.OrderByDescending(x => x.Risk))
             {
-                // Newest alerts go in at index 0, so trimming from the end keeps at most 20 and
-                // drops the oldest.
-                Alerts.Insert(0, new AlertViewModel(f, DismissAlert));
+                // Newest alerts go on top, highest risk first within a batch, so trimming from the
+                // end keeps at most 20 and drops the oldest, then the lowest risk.
+                Alerts.Insert(at++, new AlertViewModel(f, DismissAlert));
                 // Failed neutralizations are still listed in the alarm with their error text, so
                 // nothing is dropped silently.
                 if (f.IsSuspicious && AutoNeutralize)
