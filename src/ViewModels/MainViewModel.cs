@@ -131,11 +131,7 @@ public partial class MainViewModel : ViewModelBase
             var items = await Task.Run(() =>
                 PersistenceScanner.ScanAll()
                     .AsParallel().WithDegreeOfParallelism(Math.Max(2, Environment.ProcessorCount - 1))
-                    .Select(x =>
-                    {
-                        var sig  = SignatureChecker.Check(x.ExecutablePath);
-                        return new AutostartItemViewModel(x, sig);
-                    })
+                    .Select(x => new AutostartItemViewModel(x, SignatureChecker.Check(x.ExecutablePath)))
                     .ToList());
 
             // The code after the await resumes on the UI context. On error, the previous _all
